@@ -1,0 +1,441 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+
+[StructLayout(LayoutKind.Explicit)]
+unsafe struct RLE_SPRITE {}
+
+[StructLayout(LayoutKind.Explicit)]
+unsafe struct SAMPLE {}
+
+[StructLayout(LayoutKind.Explicit)]
+unsafe struct FONT {}
+
+[StructLayout(LayoutKind.Explicit)]
+unsafe struct fix {
+    [FieldOffset(0)]
+    public fixed byte data[4];
+}
+
+unsafe struct anim_t {}
+
+[StructLayout(LayoutKind.Explicit)]
+unsafe struct BITMAP {}
+
+[StructLayout(LayoutKind.Explicit)]
+unsafe struct _iobuf {}
+
+unsafe struct Sprite {}
+
+unsafe struct Player {}
+
+unsafe struct RGB {
+    public byte r; // size: 1, align: 1
+    public byte g; // size: 1, align: 1
+    public byte b; // size: 1, align: 1
+    public byte filler; // size: 1, align: 1
+}
+
+[StructLayout(LayoutKind.Explicit)]
+unsafe struct DATAFILE {}
+
+unsafe struct ProjectileList {}
+
+unsafe struct Object {}
+
+unsafe partial class Module
+{
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void clear_to_color(BITMAP* A, int C);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern BITMAP* create_bitmap(int W, int H);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void set_palette(RGB* _An);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void generate_332_palette(RGB* _in);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int makecol(int R, int G, int B);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void textout(BITMAP* Bmp, FONT* F, sbyte* S, int X, int Y, int Color);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int set_gfx_mode(int Card, int W, int H, int VW, int VH);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void set_color_depth(int _Dep);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void packfile_password(sbyte* R);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int install_sound(int D, int M, sbyte* CA);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int install_timer();
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int install_keyboard();
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int* _errno();
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int keypressed();
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void clear_bitmap(BITMAP* _Bitmap);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void blit(BITMAP* source, BITMAP* dest, int source_x, int source_y, int dest_x, int dest_y, int width, int height);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void textout_centre(BITMAP* Bmp, FONT* F, sbyte* S, int X, int Y, int Color);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int _WinMain(void* _Hc, void* _Wc, void* _Wd, sbyte* _We, int _Wf);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void cx();
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int atoi(sbyte* Str);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern sbyte* ustrzcpy(sbyte* Dest, int PosL, sbyte* Src);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern sbyte* get_datafile_property(DATAFILE* Data, int Type);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void destroy_bitmap(BITMAP* Bmp);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void stretch_blit(BITMAP* Source, BITMAP* Dest, int SourceX, int SourceY, int SourceWidth, int SourceHeight, int DestinationX, int DestinationY, int DestinationWidth, int DestinationHeight);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int play_sample(SAMPLE* S, int Vol, int Pan, int Freq, int Loop);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void stop_sample(SAMPLE* Spl);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int voice_get_position(int VoiceIndex);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void unload_datafile(DATAFILE* M);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern DATAFILE* load_datafile(sbyte* FileName);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern double cos(double _X);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern double sin(double _X);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int fclose(_iobuf* _File);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern _iobuf* fopen(sbyte* _Filename, sbyte* _Mode);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void free(void* _Memory);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void* malloc(uint Size);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void draw_sprite(BITMAP* Buffer, BITMAP* SpriteBmp, int X, int Y);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void draw_sprite_h_flip(BITMAP* Bmp, BITMAP* Sprite, int X, int Y);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void draw_rle_sprite(BITMAP* Bmp, RLE_SPRITE* Sprite, int X, int Y);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern RLE_SPRITE* get_rle_sprite(BITMAP* Bmp);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int ustrcmp(sbyte* S1, sbyte* S2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint _WinMainCRTStartup();
+
+    public static unsafe fix* FixCopy(fix* d, fix* x) {
+        *(int*)d = *(int*)x;
+        return d;
+    }
+    
+
+    public static unsafe ProjectileList* ProjectileListInit(ProjectileList* d) {
+        SpriteInit((Sprite*)((nint)d + 2800));
+        return d;
+    }
+
+
+    public static unsafe void ProjectileListFree(ProjectileList* d) {
+        SpriteFree((Sprite*)((nint)d + 2800));
+    }
+
+    public static unsafe int _mangled_main(int argc, sbyte** argv) {
+        int res;
+        if (InitializeGameEngine(*(int*)argv) < 0) {
+            res = -1;
+        }
+        else {
+            ProcessGameEngine();
+            ShutdownGameEngine();
+            res = 0;
+        }
+        return res;
+    }
+
+    public static unsafe int WinMain(void* hInst, void* hPrev, sbyte* Cmd, int nShow) {
+        int res = _WinMain((void*)av, hInst, hPrev, Cmd, nShow);
+        return res;
+    }
+
+    public static unsafe Object* ObjectInit(Object* d) {
+        SpriteInit((Sprite*)((nint)d + 28));
+        return d;
+    }
+
+
+    public static unsafe void ObjectFree(Object* d) {
+        SpriteFree((Sprite*)((nint)d + 28));
+    }
+
+    public static unsafe int ObjectRender(Object* d, BITMAP* doublebuffer) {
+        anim_t* baseAnim;
+        SpriteFrame((Sprite*)((nint)d + 28));
+        anim_t* anim = SpriteGetAnim((Sprite*)((nint)d + 28), *(int*)((nint)d + 56));
+        int offsetY = 0;
+        int offsetX = 0;
+        int flip = *(int*)((nint)d + 52);
+        switch (flip) {
+        case 0:
+            baseAnim = SpriteGetAnim((Sprite*)((nint)d + 28), *(int*)((nint)d + 68));
+            offsetX = *(int*)((nint)anim + 36) - (*(int*)((nint)anim + 28) + *(int*)((nint)baseAnim + 36));
+            offsetY = *(int*)((nint)anim + 32);
+            break;
+        case 1:
+            offsetX = *(int*)((nint)anim + 28);
+            offsetY = *(int*)((nint)anim + 32);
+            break;
+        }
+        cu((Sprite*)((nint)d + 28), doublebuffer, *(int*)((nint)d + 20) - offsetX, *(int*)((nint)d + 24) - offsetY, false, *(int*)((nint)d + 52));
+        int result = 0;
+        return result;
+    }
+
+    public static unsafe void ObjectShutdown(Object* d) {
+        SpriteShutdown((Sprite*)((nint)d + 28));
+        destroy_bitmap(*(BITMAP**)((nint)d + 64));
+    }
+
+    public static unsafe void ObjectSetAnim(Object* d, int s) {
+        *(int*)((nint)d + 56) = s;
+        SpriteSetAnim((Sprite*)((nint)d + 28), s);
+    }
+
+    public static unsafe void ObjectGetPosition(Object* d, int* x, int* y) {
+        *x = *(int*)((nint)d + 20);
+        *y = *(int*)((nint)d + 24);
+    }
+
+    public static unsafe void ObjectSetPosition(Object* d, int* x, int* y) {
+        *(int*)((nint)d + 20) = *x;
+        *(int*)((nint)d + 24) = *y;
+    }
+
+    public static unsafe int ObjectGetFlip(Object* d) {
+        int t = *(int*)((nint)d + 52);
+        return t;
+    }
+
+    public static unsafe int ObjectGetState(Object* d) {
+        int t = *(int*)((nint)d + 60);
+        return t;
+    }
+
+    public static unsafe void ObjectSetFlip(Object* s, int d) {
+        *(int*)((nint)s + 52) = d;
+    }
+
+    public static unsafe int PlayerLoad(Player* d, sbyte* filename) {
+        int t = 0;
+        return t;
+    }
+
+    public static unsafe void PlayerShutdown(Player* d) {
+        ObjectShutdown((Object*)d);
+        ProjectileListShutdown((ProjectileList*)((nint)d + 72));
+        unload_datafile(*(DATAFILE**)((nint)d + 2896));
+    }
+
+
+
+    public static float cosf(float _X) {
+        float t = (float)cos((double)_X);
+        return t;
+    }
+
+    public static float sinf(float _X) {
+        float t = (float)sin((double)_X);
+        return t;
+    }
+
+    public static float cos(float _X) {
+        float t = cosf(_X);
+        return t;
+    }
+
+    public static float sin(float _X) {
+        float t = sinf(_X);
+        return t;
+    }
+
+    public static unsafe int ProjectileListLoad(ProjectileList* d, sbyte* filename) {
+        int t = ct((Sprite*)((nint)d + 2800), filename);
+        return t;
+    }
+
+    public static unsafe int ProjectileListAdd(ProjectileList* s, int tv, int tx, int ty, int td, float ta, int tty, int taty) {
+        int i = 0;
+        for ( ; *(int*)((nint)s + i * 28 + 20) != -1 && i < 100; ++i);
+
+        *(int*)((nint)s + i * 28 + 24) = taty;
+        *(int*)((nint)s + i * 28 + 12) = td;
+        *(int*)((nint)s + i * 28 + 4) = tx;
+        *(int*)((nint)s + i * 28 + 8) = ty;
+        *(int*)((nint)s + i * 28 + 20) = tty;
+        *(float*)((nint)s + i * 28 + 16) = ta;
+        *(int*)((nint)s + i * 28) = tv;
+        int t = i;
+        return t;
+    }
+
+    public static unsafe void ProjectileListRemove(ProjectileList* d, int index) {
+        *(int*)((nint)d + index * 28 + 20) = -1;
+    }
+
+    public static unsafe void ProjectileListShutdown(ProjectileList* d) {
+        SpriteShutdown((Sprite*)((nint)d + 2800));
+    }
+
+    public static void tick() {
+        bj = bj + 1;
+    }
+
+    public static unsafe Sprite* SpriteInit(Sprite* d) {
+        *(int*)((nint)d + 16) = 0;
+        *(int*)((nint)d + 4) = 0;
+        return d;
+    }
+
+
+    public static unsafe void SpriteFree(Sprite* d) {
+    }
+
+    public static unsafe anim_t* SpriteGetAnim(Sprite* d, int index) {
+        anim_t* t = (anim_t*)(*(nint*)((nint)d + 8) + index * 48);
+        return t;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static unsafe bool SpriteSetAnim(Sprite* d, int index) {
+        int t;
+        if (*(int*)((nint)d + 4) != index) {
+            anim_t* anim = SpriteGetAnim(d, index);
+
+            if (anim == null) {
+                t = 0;
+            }
+            else {
+                *(int*)((nint)d + 20) = 0;
+                *(int*)((nint)d + 4) = index;
+
+                t = 1;
+            }
+        } else {
+            t = 1;
+        }
+
+        return t != 0;
+    }
+
+    public static unsafe void SpriteFrame(Sprite* d) {
+        anim_t* anim = SpriteGetAnim(d, *(int*)((nint)d + 4));
+        short nextFrameTime;
+        int frame;
+        nextFrameTime = (short)((short)(*(int*)((nint)d + 16) + *(int*)((nint)anim + 20)));
+        if (nextFrameTime <= bj) {
+            frame = *(int*)((nint)d + 20);
+            int lastFrame = *(int*)((nint)anim + 24) - 1;
+
+            *(int*)((nint)d + 20) = *(int*)((nint)d + 20) + 1;
+
+            if (frame == lastFrame) {
+                *(int*)((nint)d + 20) = 0;
+            }
+
+            *(int*)((nint)d + 16) = bj;
+        }
+    }
+
+    public static unsafe void SpriteShutdown(Sprite* d) {
+        free(*(void**)((nint)d + 8));
+        if (*(int*)((nint)d + 12) != 0) {
+            unload_datafile(*(DATAFILE**)((nint)d + 12));
+        }
+    }
+}
