@@ -46,70 +46,87 @@ unsafe struct Object {}
 
 unsafe partial class Module
 {
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void clear_to_color(BITMAP* A, int C);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern BITMAP* create_bitmap(int W, int H);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void set_palette(RGB* _An);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void generate_332_palette(RGB* _in);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int makecol(int R, int G, int B);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void textout(BITMAP* Bmp, FONT* F, sbyte* S, int X, int Y, int Color);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int set_gfx_mode(int Card, int W, int H, int VW, int VH);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void set_color_depth(int _Dep);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void packfile_password(sbyte* R);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int install_sound(int D, int M, sbyte* CA);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int install_timer();
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int install_keyboard();
 
+    [DllImport("libc", EntryPoint = "__errno_location")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int* _errno();
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int keypressed();
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void clear_bitmap(BITMAP* _Bitmap);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void blit(BITMAP* source, BITMAP* dest, int source_x, int source_y, int dest_x, int dest_y, int width, int height);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void textout_centre(BITMAP* Bmp, FONT* F, sbyte* S, int X, int Y, int Color);
@@ -122,86 +139,107 @@ unsafe partial class Module
     [SuppressUnmanagedCodeSecurity]
     public static extern void cx();
 
+    [DllImport("libc")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int atoi(sbyte* Str);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern sbyte* ustrzcpy(sbyte* Dest, int PosL, sbyte* Src);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern sbyte* get_datafile_property(DATAFILE* Data, int Type);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void destroy_bitmap(BITMAP* Bmp);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void stretch_blit(BITMAP* Source, BITMAP* Dest, int SourceX, int SourceY, int SourceWidth, int SourceHeight, int DestinationX, int DestinationY, int DestinationWidth, int DestinationHeight);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int play_sample(SAMPLE* S, int Vol, int Pan, int Freq, int Loop);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void stop_sample(SAMPLE* Spl);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int voice_get_position(int VoiceIndex);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void unload_datafile(DATAFILE* M);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern DATAFILE* load_datafile(sbyte* FileName);
 
+    [DllImport("libm.so.6")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern double cos(double _X);
 
+    [DllImport("libm.so.6")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern double sin(double _X);
 
+    [DllImport("libc")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int fclose(_iobuf* _File);
 
+    [DllImport("libc")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern _iobuf* fopen(sbyte* _Filename, sbyte* _Mode);
 
+    [DllImport("libc")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void free(void* _Memory);
 
+    [DllImport("libc")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void* malloc(uint Size);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void draw_sprite(BITMAP* Buffer, BITMAP* SpriteBmp, int X, int Y);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void draw_sprite_h_flip(BITMAP* Bmp, BITMAP* Sprite, int X, int Y);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void draw_rle_sprite(BITMAP* Bmp, RLE_SPRITE* Sprite, int X, int Y);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern RLE_SPRITE* get_rle_sprite(BITMAP* Bmp);
 
+    [DllImport("alleg")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int ustrcmp(sbyte* S1, sbyte* S2);
@@ -257,13 +295,13 @@ unsafe partial class Module
     public static unsafe int ObjectRender(Object* d, BITMAP* doublebuffer) {
         anim_t* baseAnim;
         SpriteFrame((Sprite*)((nint)d + 28));
-        anim_t* anim = SpriteGetAnim((Sprite*)((nint)d + 28), *(int*)((nint)d + 56));
+        anim_t* anim = SpriteGetAnim((Sprite*)((nint)d + 28), *(int*)((nint)d + 64));
         int offsetY = 0;
         int offsetX = 0;
-        int flip = *(int*)((nint)d + 52);
+        int flip = *(int*)((nint)d + 60);
         switch (flip) {
         case 0:
-            baseAnim = SpriteGetAnim((Sprite*)((nint)d + 28), *(int*)((nint)d + 68));
+            baseAnim = SpriteGetAnim((Sprite*)((nint)d + 28), *(int*)((nint)d + 80));
             offsetX = *(int*)((nint)anim + 36) - (*(int*)((nint)anim + 28) + *(int*)((nint)baseAnim + 36));
             offsetY = *(int*)((nint)anim + 32);
             break;
@@ -272,18 +310,18 @@ unsafe partial class Module
             offsetY = *(int*)((nint)anim + 32);
             break;
         }
-        cu((Sprite*)((nint)d + 28), doublebuffer, *(int*)((nint)d + 20) - offsetX, *(int*)((nint)d + 24) - offsetY, false, *(int*)((nint)d + 52));
+        cu((Sprite*)((nint)d + 28), doublebuffer, *(int*)((nint)d + 20) - offsetX, *(int*)((nint)d + 24) - offsetY, false, *(int*)((nint)d + 60));
         int result = 0;
         return result;
     }
 
     public static unsafe void ObjectShutdown(Object* d) {
         SpriteShutdown((Sprite*)((nint)d + 28));
-        destroy_bitmap(*(BITMAP**)((nint)d + 64));
+        destroy_bitmap(*(BITMAP**)((nint)d + 72));
     }
 
     public static unsafe void ObjectSetAnim(Object* d, int s) {
-        *(int*)((nint)d + 56) = s;
+        *(int*)((nint)d + 64) = s;
         SpriteSetAnim((Sprite*)((nint)d + 28), s);
     }
 
@@ -298,28 +336,32 @@ unsafe partial class Module
     }
 
     public static unsafe int ObjectGetFlip(Object* d) {
-        int t = *(int*)((nint)d + 52);
-        return t;
-    }
-
-    public static unsafe int ObjectGetState(Object* d) {
         int t = *(int*)((nint)d + 60);
         return t;
     }
 
+    public static unsafe int ObjectGetState(Object* d) {
+        int t = *(int*)((nint)d + 68);
+        return t;
+    }
+
     public static unsafe void ObjectSetFlip(Object* s, int d) {
-        *(int*)((nint)s + 52) = d;
+        *(int*)((nint)s + 60) = d;
     }
 
     public static unsafe int PlayerLoad(Player* d, sbyte* filename) {
         int t = 0;
+        if (ct((Sprite*)((nint)d + 28), filename) < 0) {
+            t = -1;
+        }
+        *(int*)((nint)d + 80) = 0;
         return t;
     }
 
     public static unsafe void PlayerShutdown(Player* d) {
         ObjectShutdown((Object*)d);
-        ProjectileListShutdown((ProjectileList*)((nint)d + 72));
-        unload_datafile(*(DATAFILE**)((nint)d + 2896));
+        ProjectileListShutdown((ProjectileList*)((nint)d + 88));
+        unload_datafile(*(DATAFILE**)((nint)d + 2920));
     }
 
 
@@ -434,8 +476,8 @@ unsafe partial class Module
 
     public static unsafe void SpriteShutdown(Sprite* d) {
         free(*(void**)((nint)d + 8));
-        if (*(int*)((nint)d + 12) != 0) {
-            unload_datafile(*(DATAFILE**)((nint)d + 12));
+        if (*(int*)((nint)d + 24) != 0) {
+            unload_datafile(*(DATAFILE**)((nint)d + 24));
         }
     }
 }

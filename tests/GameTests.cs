@@ -1,0 +1,91 @@
+using System;
+using System.Runtime.InteropServices;
+using Xunit;
+
+public class Engine : IDisposable
+{
+    public int Started = Module.InitializeGameEngine(0);
+
+    public void Dispose() => Module.ShutdownGameEngine();
+}
+
+public unsafe class GameTests : IClassFixture<Engine>
+{
+    [DllImport("alleg")]
+    static extern int getpixel(BITMAP* Bmp, int X, int Y);
+
+    readonly Engine engine;
+
+    public GameTests(Engine engine) => this.engine = engine;
+
+    static sbyte* S(string s) => (sbyte*)Marshal.StringToHGlobalAnsi(s);
+
+    static int At(void* d, int offset) => *(int*)((nint)d + offset);
+
+    static int[] Fields(void* d, params int[] offsets) => Array.ConvertAll(offsets, o => At(d, o));
+
+    [Fact]
+    public void StartLoadsXStanding()
+    {
+        Assert.Equal(0, engine.Started);
+        Assert.Equal(new[] { 2, 0, 145, 170 }, Fields(Module.player, 28, 32, 20, 24));
+    }
+
+    [Fact]
+    public void LoadReadsAnimsFromProperties()
+    {
+        byte* mem = stackalloc byte[32];
+        Sprite* sprite = (Sprite*)mem;
+        Assert.Equal(-1, Module.ct(sprite, S("data/missing.dat")));
+        Assert.Equal(0, Module.ct(sprite, S("data/x.dat")));
+        Assert.Equal(2, At(sprite, 0));
+        Assert.Equal(new[] { 10, 1, 0, 0, 30, 0 }, Fields(Module.SpriteGetAnim(sprite, 0), 20, 24, 28, 32, 36, 40));
+        Assert.Equal(new[] { 8, 2, -2, 0, 30, 1 }, Fields(Module.SpriteGetAnim(sprite, 1), 20, 24, 28, 32, 36, 40));
+        Module.SpriteShutdown(sprite);
+    }
+
+    [Fact]
+    public void FrameAdvancesOnceItsDelayHasPassed()
+    {
+        byte* mem = stackalloc byte[32];
+        Sprite* sprite = Module.SpriteInit((Sprite*)mem);
+        Module.ct(sprite, S("data/x.dat"));
+        Module.SpriteSetAnim(sprite, 1);
+        *(int*)((nint)sprite + 16) = Module.bj;
+        Module.SpriteFrame(sprite);
+        Assert.Equal(0, At(sprite, 20));
+        *(int*)((nint)sprite + 16) = Module.bj - 8;
+        Module.SpriteFrame(sprite);
+        Assert.Equal(1, At(sprite, 20));
+        *(int*)((nint)sprite + 16) = Module.bj - 8;
+        Module.SpriteFrame(sprite);
+        Assert.Equal(0, At(sprite, 20));
+        Module.SpriteShutdown(sprite);
+    }
+
+    [Fact]
+    public void RenderPlacesTheFrameByItsOffsetsForEitherFlip()
+    {
+        byte* mem = stackalloc byte[88];
+        Object* x = Module.ObjectInit((Object*)mem);
+        Module.ct((Sprite*)((nint)x + 28), S("data/x.dat"));
+        BITMAP* bmp = Module.create_bitmap(80, 60);
+        int px = 20, py = 10;
+        Module.ObjectSetPosition(x, &px, &py);
+        Module.ObjectSetAnim(x, 1);
+        foreach (int flip in new[] { 1, 0 }) {
+            Module.ObjectSetFlip(x, flip);
+            Module.clear_bitmap(bmp);
+            Module.ObjectRender(x, bmp);
+            int left = flip == 1 ? 22 : 18;
+            Assert.Equal(0, getpixel(bmp, left - 1, 10));
+            Assert.NotEqual(0, getpixel(bmp, left, 10));
+            Assert.NotEqual(0, getpixel(bmp, left + 29, 43));
+            Assert.Equal(0, getpixel(bmp, left + 30, 43));
+            Assert.Equal(0, getpixel(bmp, left, 9));
+            Assert.Equal(0, getpixel(bmp, left, 44));
+        }
+        Module.destroy_bitmap(bmp);
+        Module.SpriteShutdown((Sprite*)((nint)x + 28));
+    }
+}
