@@ -351,7 +351,11 @@ unsafe partial class Module
 
     public static unsafe int PlayerLoad(Player* d, sbyte* filename) {
         int t = 0;
-        if (ct((Sprite*)((nint)d + 28), filename) < 0) {
+        for (int i = 0; i < 100; ++i) {
+            ProjectileListRemove((ProjectileList*)((nint)d + 88), i);
+        }
+        *(DATAFILE**)((nint)d + 2920) = load_datafile((sbyte*)Marshal.StringToHGlobalAnsi("data/sound.dat"));
+        if (ct((Sprite*)((nint)d + 28), filename) < 0 || ProjectileListLoad((ProjectileList*)((nint)d + 88), (sbyte*)Marshal.StringToHGlobalAnsi("data/shot.dat")) < 0 || *(nint*)((nint)d + 2920) == 0) {
             t = -1;
         }
         *(int*)((nint)d + 80) = 0;

@@ -44,6 +44,7 @@ unsafe partial class Module
     public static BITMAP** screen;
     public static BITMAP* doublebuffer;
     public static Player* player;
+    public static int fireHeld;
 
     public static unsafe int Main(string[] args) {
         string[] argl = Environment.GetCommandLineArgs();
@@ -89,9 +90,53 @@ unsafe partial class Module
     }
 
     public static unsafe void ProcessGameEngine() {
+        ProjectileList* shots = (ProjectileList*)((nint)player + 88);
+        Sprite* shotSprite = (Sprite*)((nint)shots + 2800);
+        int t = bj;
         while (key[59] == 0) {
+            for ( ; t < bj; ++t) {
+                int x, y;
+                ObjectGetPosition((Object*)player, &x, &y);
+                *(int*)((nint)player + 68) = 0;
+                if (key[82] != 0) {
+                    x -= 2;
+                    ObjectSetFlip((Object*)player, 0);
+                    *(int*)((nint)player + 68) = 1;
+                }
+                else if (key[83] != 0) {
+                    x += 2;
+                    ObjectSetFlip((Object*)player, 1);
+                    *(int*)((nint)player + 68) = 1;
+                }
+                ObjectSetPosition((Object*)player, &x, &y);
+                ObjectSetAnim((Object*)player, ObjectGetState((Object*)player));
+                int flip = ObjectGetFlip((Object*)player);
+                if (key[24] != 0 && fireHeld == 0) {
+                    ProjectileListAdd(shots, 4, x + flip * 30, y + 14, flip * 2 - 1, 0, 0, 0);
+                    play_sample(*(SAMPLE**)*(nint*)((nint)player + 2920), 255, 128, 1000, 0);
+                }
+                fireHeld = key[24];
+                for (int i = 0; i < 100; ++i) {
+                    nint p = (nint)shots + i * 28;
+                    if (*(int*)(p + 20) != -1) {
+                        *(int*)(p + 4) += (int)(*(int*)p * cos(*(float*)(p + 16)) * *(int*)(p + 12));
+                        *(int*)(p + 8) += (int)(*(int*)p * sin(*(float*)(p + 16)));
+                        if (*(int*)(p + 4) < 0 || *(int*)(p + 4) > 320) {
+                            ProjectileListRemove(shots, i);
+                        }
+                    }
+                }
+            }
             clear_to_color(doublebuffer, makecol(0, 0, 0));
             ObjectRender((Object*)player, doublebuffer);
+            SpriteFrame(shotSprite);
+            for (int i = 0; i < 100; ++i) {
+                nint p = (nint)shots + i * 28;
+                if (*(int*)(p + 20) != -1) {
+                    SpriteSetAnim(shotSprite, *(int*)(p + 24));
+                    cu(shotSprite, doublebuffer, *(int*)(p + 4), *(int*)(p + 8), true, *(int*)(p + 12) > 0 ? 1 : 0);
+                }
+            }
             stretch_blit(doublebuffer, *screen, 0, 0, 320, 240, 0, 0, 640, 480);
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Xunit;
 
 public class Engine : IDisposable
@@ -25,10 +26,11 @@ public unsafe class GameTests : IClassFixture<Engine>
     static int[] Fields(void* d, params int[] offsets) => Array.ConvertAll(offsets, o => At(d, o));
 
     [Fact]
-    public void StartLoadsXStanding()
+    public void StartLoadsXHisShotsAndSounds()
     {
         Assert.Equal(0, engine.Started);
-        Assert.Equal(new[] { 2, 0, 145, 170 }, Fields(Module.player, 28, 32, 20, 24));
+        Assert.Equal(new[] { 2, 1 }, Fields(Module.player, 28, 88 + 2800));
+        Assert.NotEqual(0, *(nint*)((nint)Module.player + 2920));
     }
 
     [Fact]
@@ -87,5 +89,43 @@ public unsafe class GameTests : IClassFixture<Engine>
         }
         Module.destroy_bitmap(bmp);
         Module.SpriteShutdown((Sprite*)((nint)x + 28));
+    }
+
+    static void Play(int milliseconds, params int[] keys)
+    {
+        foreach (int k in keys) Module.key[k] = 1;
+        new Thread(() => { Thread.Sleep(milliseconds); Module.key[59] = 1; }).Start();
+        Module.ProcessGameEngine();
+        foreach (int k in new[] { 24, 59, 82, 83 }) Module.key[k] = 0;
+    }
+
+    [Fact]
+    public void ArrowsRunXAndLettingGoStandsHim()
+    {
+        int x = At(Module.player, 20);
+        Play(200, 83);
+        Assert.True(At(Module.player, 20) > x);
+        Assert.Equal(new[] { 1, 1, 1 }, Fields(Module.player, 60, 68, 64));
+        x = At(Module.player, 20);
+        Play(200, 82);
+        Assert.True(At(Module.player, 20) < x);
+        Assert.Equal(new[] { 0, 1, 1 }, Fields(Module.player, 60, 68, 64));
+        Play(100);
+        Assert.Equal(new[] { 0, 0 }, Fields(Module.player, 68, 64));
+    }
+
+    [Fact]
+    public void XFiresOneShotAPressThatFliesTheWayXFaces()
+    {
+        ProjectileList* shots = (ProjectileList*)((nint)Module.player + 88);
+        Module.ObjectSetFlip((Object*)Module.player, 1);
+        Play(300, 24);
+        Assert.Equal(new[] { 0, -1 }, Fields(shots, 20, 48));
+        Assert.Equal(1, At(shots, 12));
+        Assert.True(At(shots, 4) > At(Module.player, 20) + 30);
+        Play(1600);
+        Assert.Equal(-1, At(shots, 20));
+        Play(100, 24);
+        Assert.Equal(new[] { 0, -1 }, Fields(shots, 20, 48));
     }
 }
