@@ -397,7 +397,8 @@ unsafe partial class Module
 
     public static unsafe int ProjectileListAdd(ProjectileList* s, int tv, int tx, int ty, int td, float ta, int tty, int taty) {
         int i = 0;
-        for ( ; *(int*)((nint)s + i * 28 + 20) != -1 && i < 100; ++i);
+        for ( ; i < 100 && *(int*)((nint)s + i * 28 + 20) != -1; ++i);
+        if (i == 100) return -1;
 
         *(int*)((nint)s + i * 28 + 24) = taty;
         *(int*)((nint)s + i * 28 + 12) = td;
@@ -461,9 +462,9 @@ unsafe partial class Module
 
     public static unsafe void SpriteFrame(Sprite* d) {
         anim_t* anim = SpriteGetAnim(d, *(int*)((nint)d + 4));
-        short nextFrameTime;
+        int nextFrameTime;
         int frame;
-        nextFrameTime = (short)((short)(*(int*)((nint)d + 16) + *(int*)((nint)anim + 20)));
+        nextFrameTime = *(int*)((nint)d + 16) + *(int*)((nint)anim + 20);
         if (nextFrameTime <= bj) {
             frame = *(int*)((nint)d + 20);
             int lastFrame = *(int*)((nint)anim + 24) - 1;

@@ -53,6 +53,7 @@ public unsafe class GameTests : IClassFixture<Engine>
         Sprite* sprite = Module.SpriteInit((Sprite*)mem);
         Module.ct(sprite, S("data/x.dat"));
         Module.SpriteSetAnim(sprite, 1);
+        Module.bj = 40000;
         *(int*)((nint)sprite + 16) = Module.bj;
         Module.SpriteFrame(sprite);
         Assert.Equal(0, At(sprite, 20));
@@ -127,5 +128,10 @@ public unsafe class GameTests : IClassFixture<Engine>
         Assert.Equal(-1, At(shots, 20));
         Play(100, 24);
         Assert.Equal(new[] { 0, -1 }, Fields(shots, 20, 48));
+        byte* full = stackalloc byte[2832];
+        for (int i = 0; i < 100; ++i) Module.ProjectileListRemove((ProjectileList*)full, i);
+        for (int i = 0; i < 100; ++i) Assert.Equal(i, Module.ProjectileListAdd((ProjectileList*)full, 4, 0, 0, 1, 0, 0, 0));
+        Assert.Equal(-1, Module.ProjectileListAdd((ProjectileList*)full, 4, 0, 0, 1, 0, 0, 0));
+        Assert.Equal(0, At(full, 2800));
     }
 }
