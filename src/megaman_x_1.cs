@@ -278,7 +278,7 @@ unsafe partial class Module
     }
 
     public static unsafe int WinMain(void* hInst, void* hPrev, sbyte* Cmd, int nShow) {
-        int res = _WinMain((void*)av, hInst, hPrev, Cmd, nShow);
+        int res = _WinMain((void*)_mangled_main_address, hInst, hPrev, Cmd, nShow);
         return res;
     }
 
@@ -310,7 +310,7 @@ unsafe partial class Module
             offsetY = *(int*)((nint)anim + 32);
             break;
         }
-        cu((Sprite*)((nint)d + 28), doublebuffer, *(int*)((nint)d + 20) - offsetX, *(int*)((nint)d + 24) - offsetY, false, *(int*)((nint)d + 60));
+        SpriteRender((Sprite*)((nint)d + 28), doublebuffer, *(int*)((nint)d + 20) - offsetX, *(int*)((nint)d + 24) - offsetY, false, *(int*)((nint)d + 60));
         int result = 0;
         return result;
     }
@@ -345,8 +345,8 @@ unsafe partial class Module
         return t;
     }
 
-    public static unsafe void ObjectSetFlip(Object* s, int d) {
-        *(int*)((nint)s + 60) = d;
+    public static unsafe void ObjectSetFlip(Object* d, int flip) {
+        *(int*)((nint)d + 60) = flip;
     }
 
     public static unsafe int PlayerLoad(Player* d, sbyte* filename) {
@@ -355,7 +355,7 @@ unsafe partial class Module
             ProjectileListRemove((ProjectileList*)((nint)d + 88), i);
         }
         *(DATAFILE**)((nint)d + 2920) = load_datafile((sbyte*)Marshal.StringToHGlobalAnsi("data/sound.dat"));
-        if (ct((Sprite*)((nint)d + 28), filename) < 0 || ProjectileListLoad((ProjectileList*)((nint)d + 88), (sbyte*)Marshal.StringToHGlobalAnsi("data/shot.dat")) < 0 || *(nint*)((nint)d + 2920) == 0) {
+        if (SpriteLoad((Sprite*)((nint)d + 28), filename) < 0 || ProjectileListLoad((ProjectileList*)((nint)d + 88), (sbyte*)Marshal.StringToHGlobalAnsi("data/shot.dat")) < 0 || *(nint*)((nint)d + 2920) == 0) {
             t = -1;
         }
         *(int*)((nint)d + 80) = 0;
@@ -391,22 +391,22 @@ unsafe partial class Module
     }
 
     public static unsafe int ProjectileListLoad(ProjectileList* d, sbyte* filename) {
-        int t = ct((Sprite*)((nint)d + 2800), filename);
+        int t = SpriteLoad((Sprite*)((nint)d + 2800), filename);
         return t;
     }
 
-    public static unsafe int ProjectileListAdd(ProjectileList* s, int tv, int tx, int ty, int td, float ta, int tty, int taty) {
+    public static unsafe int ProjectileListAdd(ProjectileList* s, int speed, int x, int y, int direction, float angle, int type, int anim) {
         int i = 0;
         for ( ; i < 100 && *(int*)((nint)s + i * 28 + 20) != -1; ++i);
         if (i == 100) return -1;
 
-        *(int*)((nint)s + i * 28 + 24) = taty;
-        *(int*)((nint)s + i * 28 + 12) = td;
-        *(int*)((nint)s + i * 28 + 4) = tx;
-        *(int*)((nint)s + i * 28 + 8) = ty;
-        *(int*)((nint)s + i * 28 + 20) = tty;
-        *(float*)((nint)s + i * 28 + 16) = ta;
-        *(int*)((nint)s + i * 28) = tv;
+        *(int*)((nint)s + i * 28 + 24) = anim;
+        *(int*)((nint)s + i * 28 + 12) = direction;
+        *(int*)((nint)s + i * 28 + 4) = x;
+        *(int*)((nint)s + i * 28 + 8) = y;
+        *(int*)((nint)s + i * 28 + 20) = type;
+        *(float*)((nint)s + i * 28 + 16) = angle;
+        *(int*)((nint)s + i * 28) = speed;
         int t = i;
         return t;
     }
@@ -420,7 +420,7 @@ unsafe partial class Module
     }
 
     public static void tick() {
-        bj = bj + 1;
+        ticks = ticks + 1;
     }
 
     public static unsafe Sprite* SpriteInit(Sprite* d) {
@@ -465,7 +465,7 @@ unsafe partial class Module
         int nextFrameTime;
         int frame;
         nextFrameTime = *(int*)((nint)d + 16) + *(int*)((nint)anim + 20);
-        if (nextFrameTime <= bj) {
+        if (nextFrameTime <= ticks) {
             frame = *(int*)((nint)d + 20);
             int lastFrame = *(int*)((nint)anim + 24) - 1;
 
@@ -475,7 +475,7 @@ unsafe partial class Module
                 *(int*)((nint)d + 20) = 0;
             }
 
-            *(int*)((nint)d + 16) = bj;
+            *(int*)((nint)d + 16) = ticks;
         }
     }
 

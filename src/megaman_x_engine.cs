@@ -37,8 +37,8 @@ unsafe partial class Module
     [SuppressUnmanagedCodeSecurity]
     public static extern void* dlsym(void* Handle, sbyte* Name);
 
-    public static volatile int bj;
-    public static nint av = (nint)(delegate*<int, sbyte**, int>)&_mangled_main;
+    public static volatile int ticks;
+    public static nint _mangled_main_address = (nint)(delegate*<int, sbyte**, int>)&_mangled_main;
     public static TimerProc tickProc = tick;
     public static byte* key;
     public static BITMAP** screen;
@@ -92,9 +92,9 @@ unsafe partial class Module
     public static unsafe void ProcessGameEngine() {
         ProjectileList* shots = (ProjectileList*)((nint)player + 88);
         Sprite* shotSprite = (Sprite*)((nint)shots + 2800);
-        int t = bj;
+        int t = ticks;
         while (key[59] == 0) {
-            for ( ; t < bj; ++t) {
+            for ( ; t < ticks; ++t) {
                 int x, y;
                 ObjectGetPosition((Object*)player, &x, &y);
                 *(int*)((nint)player + 68) = 0;
@@ -134,7 +134,7 @@ unsafe partial class Module
                 nint p = (nint)shots + i * 28;
                 if (*(int*)(p + 20) != -1) {
                     SpriteSetAnim(shotSprite, *(int*)(p + 24));
-                    cu(shotSprite, doublebuffer, *(int*)(p + 4), *(int*)(p + 8), true, *(int*)(p + 12) > 0 ? 1 : 0);
+                    SpriteRender(shotSprite, doublebuffer, *(int*)(p + 4), *(int*)(p + 8), true, *(int*)(p + 12) > 0 ? 1 : 0);
                 }
             }
             stretch_blit(doublebuffer, *screen, 0, 0, 320, 240, 0, 0, 640, 480);
@@ -150,7 +150,7 @@ unsafe partial class Module
         allegro_exit();
     }
 
-    public static unsafe int ct(Sprite* d, sbyte* filename) {
+    public static unsafe int SpriteLoad(Sprite* d, sbyte* filename) {
         DATAFILE* data = load_datafile(filename);
         if (data == null) {
             return -1;
@@ -180,7 +180,7 @@ unsafe partial class Module
         return 0;
     }
 
-    public static unsafe void cu(Sprite* d, BITMAP* bmp, int x, int y, bool offset, int flip) {
+    public static unsafe void SpriteRender(Sprite* d, BITMAP* bmp, int x, int y, bool offset, int flip) {
         anim_t* anim = SpriteGetAnim(d, *(int*)((nint)d + 4));
         int index = *(int*)((nint)anim + 40) + *(int*)((nint)d + 20);
         BITMAP* frame = *(BITMAP**)(*(nint*)((nint)d + 24) + index * 32);

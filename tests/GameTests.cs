@@ -38,8 +38,8 @@ public unsafe class GameTests : IClassFixture<Engine>
     {
         byte* mem = stackalloc byte[32];
         Sprite* sprite = (Sprite*)mem;
-        Assert.Equal(-1, Module.ct(sprite, S("data/missing.dat")));
-        Assert.Equal(0, Module.ct(sprite, S("data/x.dat")));
+        Assert.Equal(-1, Module.SpriteLoad(sprite, S("data/missing.dat")));
+        Assert.Equal(0, Module.SpriteLoad(sprite, S("data/x.dat")));
         Assert.Equal(2, At(sprite, 0));
         Assert.Equal(new[] { 10, 1, 0, 0, 30, 0 }, Fields(Module.SpriteGetAnim(sprite, 0), 20, 24, 28, 32, 36, 40));
         Assert.Equal(new[] { 8, 2, -2, 0, 30, 1 }, Fields(Module.SpriteGetAnim(sprite, 1), 20, 24, 28, 32, 36, 40));
@@ -51,16 +51,16 @@ public unsafe class GameTests : IClassFixture<Engine>
     {
         byte* mem = stackalloc byte[32];
         Sprite* sprite = Module.SpriteInit((Sprite*)mem);
-        Module.ct(sprite, S("data/x.dat"));
+        Module.SpriteLoad(sprite, S("data/x.dat"));
         Module.SpriteSetAnim(sprite, 1);
-        Module.bj = 40000;
-        *(int*)((nint)sprite + 16) = Module.bj;
+        Module.ticks = 40000;
+        *(int*)((nint)sprite + 16) = Module.ticks;
         Module.SpriteFrame(sprite);
         Assert.Equal(0, At(sprite, 20));
-        *(int*)((nint)sprite + 16) = Module.bj - 8;
+        *(int*)((nint)sprite + 16) = Module.ticks - 8;
         Module.SpriteFrame(sprite);
         Assert.Equal(1, At(sprite, 20));
-        *(int*)((nint)sprite + 16) = Module.bj - 8;
+        *(int*)((nint)sprite + 16) = Module.ticks - 8;
         Module.SpriteFrame(sprite);
         Assert.Equal(0, At(sprite, 20));
         Module.SpriteShutdown(sprite);
@@ -71,7 +71,7 @@ public unsafe class GameTests : IClassFixture<Engine>
     {
         byte* mem = stackalloc byte[88];
         Object* x = Module.ObjectInit((Object*)mem);
-        Module.ct((Sprite*)((nint)x + 28), S("data/x.dat"));
+        Module.SpriteLoad((Sprite*)((nint)x + 28), S("data/x.dat"));
         BITMAP* bmp = Module.create_bitmap(80, 60);
         int px = 20, py = 10;
         Module.ObjectSetPosition(x, &px, &py);
