@@ -311,8 +311,7 @@ unsafe partial class Module
             break;
         }
         SpriteRender((Sprite*)((nint)d + 28), doublebuffer, *(int*)((nint)d + 20) - offsetX, *(int*)((nint)d + 24) - offsetY, false, *(int*)((nint)d + 60));
-        int result = 0;
-        return result;
+        return 0;
     }
 
     public static unsafe void ObjectShutdown(Object* d) {
@@ -407,8 +406,7 @@ unsafe partial class Module
         *(int*)((nint)s + i * 28 + 20) = type;
         *(float*)((nint)s + i * 28 + 16) = angle;
         *(int*)((nint)s + i * 28) = speed;
-        int t = i;
-        return t;
+        return i;
     }
 
     public static unsafe void ProjectileListRemove(ProjectileList* d, int index) {
